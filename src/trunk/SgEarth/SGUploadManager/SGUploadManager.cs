@@ -373,7 +373,7 @@ namespace RENNOTIA.UploadServiceAPI
 
             object[] param = (object[])o;
             string mainFileFullName = ((param[0]) == null) ? null : ((string)param[0]);
-            string treatAsMainFileFullName = (param[1] == null) ? null : ((string)param[1]);
+            string treatAsMainFileFullName = (param[1] == null) ? mainFileFullName : ((string)param[1]);
             string layerName = (param[2] == null) ? null : ((string)param[2]);
             string description = (param[3] == null) ? null : ((string)param[3]);
             string tags = (param[4] == null) ? null : ((string)param[4]);
