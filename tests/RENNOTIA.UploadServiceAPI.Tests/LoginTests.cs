@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using RENNOTIA.Stubs;
@@ -15,6 +16,7 @@ namespace RENNOTIA.UploadServiceAPI.Tests
         public void Dispose()
         {
             m_Server.Stop();
+            Directory.Delete(m_Server.DataFolder, true);
         }
 
         [Fact]

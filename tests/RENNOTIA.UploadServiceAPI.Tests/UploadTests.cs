@@ -34,6 +34,7 @@ namespace RENNOTIA.UploadServiceAPI.Tests
             m_Manager.Disconnect();
             m_Server.Stop();
             Directory.Delete(m_Folder, true);
+            Directory.Delete(m_Server.DataFolder, true);
         }
 
         private List<T> Events<T>(int id)
