@@ -29,9 +29,9 @@ namespace RENNOTIA.Stubs
         private readonly TimeSpan m_IdleTime;
         private readonly Object o_Lock = new Object();
 
-        private Dictionary<string, string> m_Sessions = new Dictionary<string, string>(); // SGAuth token -> user
-        private Dictionary<string, List<FileData>> m_Uploads = new Dictionary<string, List<FileData>>(); // upload id -> files sent under it
-        private List<Tuple<string, string, FileData>> m_Entries = new List<Tuple<string, string, FileData>>(); // upload id, extraParams, main file or inner layer; oldest first
+        private readonly Dictionary<string, string> m_Sessions = new Dictionary<string, string>(); // SGAuth token -> user
+        private readonly Dictionary<string, List<FileData>> m_Uploads = new Dictionary<string, List<FileData>>(); // upload id -> files sent under it
+        private readonly List<Tuple<string, string, FileData>> m_Entries = new List<Tuple<string, string, FileData>>(); // upload id, extraParams, main file or inner layer; oldest first
         private long m_CatalogId = 0;
 
         public string BaseUrl { get; private set; }
@@ -154,7 +154,7 @@ namespace RENNOTIA.Stubs
                 case "upload/GetResumeUploadIdentifier":
                     lock (o_Lock)
                     {
-                        var entry = m_Entries.LastOrDefault(x => x.Item3.RelativePath == query["relativePath"] && (x.Item3.CurrentSize < x.Item3.OriginalSize || x.Item3.CatalogId == -1));
+                        var entry = m_Entries.LastOrDefault(x => x.Item3.RelativePath == query["relativePath"] && x.Item3.CatalogId == -1);
                         if (entry == null)
                             throw new HttpException(404, "No upload to resume for " + query["relativePath"]);
                         return entry.Item1;
