@@ -109,7 +109,7 @@ namespace RENNOTIA.Stubs
                 else if (user == null)
                     throw new HttpException(401, "Unauthorized: the cookie is not a live session");
                 else
-                    body = new JavaScriptSerializer().Serialize(Answer(route, query, user, ctx.Request.InputStream));
+                    body = new JavaScriptSerializer().Serialize(Answer(route, query, user, ctx));
                 ctx.Response.StatusCode = 200;
             }
             catch (HttpException ex)
@@ -136,7 +136,7 @@ namespace RENNOTIA.Stubs
             }
         }
 
-        private object Answer(string route, NameValueCollection query, string user, Stream input)
+        private object Answer(string route, NameValueCollection query, string user, HttpListenerContext ctx)
         {
             switch (route)
             {
@@ -167,7 +167,7 @@ namespace RENNOTIA.Stubs
                         return m_Entries.Select(x => x.Item3).Where(x => paths.Contains(x.RelativePath) && (string.IsNullOrEmpty(hash) || x.FileHash == hash)).ToList();
                     }
                 case "upload/UploadSlice":
-                    return new List<FileData> { UploadSlice(query, user, input) };
+                    return new List<FileData> { UploadSlice(query, user, ctx) };
                 case "upload/ImportLayer":
                     return new List<FileData> { ImportLayer(query) };
             }
@@ -205,8 +205,9 @@ namespace RENNOTIA.Stubs
             return user;
         }
 
-        private FileData UploadSlice(NameValueCollection query, string user, Stream input)
+        private FileData UploadSlice(NameValueCollection query, string user, HttpListenerContext ctx)
         {
+            Stream input = ctx.Request.InputStream;
             string iden = query["uploadIden"];
             long sliceStart = long.Parse(query["sliceStart"]);
             long sliceSize = long.Parse(query["sliceSize"]);
@@ -241,7 +242,7 @@ namespace RENNOTIA.Stubs
                 long received = 0;
                 while (received < sliceSize)
                 {
-                    // a body that ends early or stalls past the idle time is cut off: what came is kept
+                    // a body that ends early or stalls past the idle time is cut off: what came is kept, the connection is closed
                     var read = input.ReadAsync(buffer, 0, (int)Math.Min(buffer.Length, sliceSize - received));
                     try
                     {
@@ -257,6 +258,7 @@ namespace RENNOTIA.Stubs
                     received += read.Result;
                     fd.CurrentSize = sliceStart + received;
                 }
+                ctx.Response.KeepAlive = received == sliceSize;
             }
             return fd;
         }
