@@ -128,6 +128,13 @@ namespace RENNOTIA.UploadServiceAPI.Tests
             int again = BeginUpload(path);
             Assert.Equal(catalogId, Assert.Single(WaitFinished(again)).CatalogId);
             Assert.Empty(Events<ProgressEventArgs>(again));
+
+            Func<int> withExtraId = () => m_Manager.BeginUpload(path, null, "same.tif", "", "", UploadPermission.PRIVATE, UploadPermission.PRIVATE, false, FileType.AUTO, 0, "rev+2&3");
+            string extraCatalogId = WaitFinished(withExtraId())[0].CatalogId;
+            Assert.NotEqual(catalogId, extraCatalogId);
+            int extraAgain = withExtraId();
+            Assert.Equal(extraCatalogId, Assert.Single(WaitFinished(extraAgain)).CatalogId);
+            Assert.Empty(Events<ProgressEventArgs>(extraAgain));
         }
 
         [Fact]
@@ -187,8 +194,8 @@ namespace RENNOTIA.UploadServiceAPI.Tests
         public void GetInfo_ListsTheCatalogedLayerOfFileAndFolder()
         {
             string file = MakeFile("info.tif", 40000);
-            MakeFile("site/c.txt", 3000);
-            string folder = Path.Combine(m_Folder, "site");
+            MakeFile("site & co/c.txt", 3000);
+            string folder = Path.Combine(m_Folder, "site & co");
             string fileCatalogId = WaitFinished(BeginUpload(file))[0].CatalogId;
             string folderCatalogId = WaitFinished(BeginUpload(folder), 2)[1].CatalogId;
 

@@ -111,7 +111,7 @@ namespace RENNOTIA.UploadService
             string dataFolderId);
 
         [OperationContract(Name = "ImportLayerOptions")]
-        [WebInvoke(Method = "Options",
+        [WebInvoke(Method = "OPTIONS",
                     UriTemplate = "ImportLayer?relativePath={relativePath}&layerName={layerName}&description={description}&tags={tags}&read={read}&write={write}&fileType={fileType}&blockWidth={blockWidth}&dataFolderId={dataFolderId}",
                     ResponseFormat = WebMessageFormat.Json)]
         List<FileData> ImportLayerOptions(

@@ -625,7 +625,7 @@ namespace RENNOTIA.UploadServiceAPI
 
                 foreach (FileInfo fileToRecieve in filesToRecieve)
                 {
-                    for (long sliceStart = GetSliceStart(item, fileToRecieve.Name); sliceStart <= mainFileInfo.Length; sliceStart += BYTES_PER_SLICE)
+                    for (long sliceStart = GetSliceStart(item, fileToRecieve.Name); sliceStart <= fileToRecieve.Length; sliceStart += BYTES_PER_SLICE)
                     {
                         if (!m_IsConnected)
                             return;
@@ -635,7 +635,7 @@ namespace RENNOTIA.UploadServiceAPI
 
                         metaDataList = UploadSlice(upInfo.UniqueId, uploadIden, fileToRecieve.FullName, fileToRecieve.Name, ReferenceEquals(fileToRecieve, mainFileInfo), upInfo.IsZip, sliceStart, fileToRecieve.Length, (fileToRecieve.FullName == mainFileInfo.FullName) ? hashcodeMainfile : "", fileToRecieve.LastWriteTime, (fileToRecieve.FullName == mainFileInfo.FullName) ? upInfo.LayerName : null, hashcodeRequired, alreadyUploaded, allTotalToUpload);
                         
-                        if (m_IsConnected && (metaDataList.Count == 0 || metaDataList[0].CurrentSize != sliceStart + Math.Min(Math.Min(mainFileInfo.Length, mainFileInfo.Length - sliceStart), BYTES_PER_SLICE)))
+                        if (m_IsConnected && (metaDataList.Count == 0 || metaDataList[0].CurrentSize != sliceStart + Math.Min(Math.Min(fileToRecieve.Length, fileToRecieve.Length - sliceStart), BYTES_PER_SLICE)))
                             break;
                     }
 
@@ -1002,7 +1002,7 @@ namespace RENNOTIA.UploadServiceAPI
                     extraParams = extraParams + ",innerLayerHash:" + innerLayerHash;
 
                 string uri = string.Format("{0}/UploadSlice?uploadIden={1}&relativePath={2}&sliceStart={3}&sliceSize={4}&totalSize={5}&fileHash={6}&modifiedTicks={7}&extraParams={8}", 
-                    _uploadSrvUri, HttpUtility.UrlEncode(uploadIden, Encoding.UTF8), HttpUtility.UrlEncode(relativePath, Encoding.UTF8), sliceStart, currentSliceSize, totalFileLength, fileHash, modifiedAt.Ticks, extraParams);
+                    _uploadSrvUri, HttpUtility.UrlEncode(uploadIden, Encoding.UTF8), HttpUtility.UrlEncode(relativePath, Encoding.UTF8), sliceStart, currentSliceSize, totalFileLength, HttpUtility.UrlEncode(fileHash, Encoding.UTF8), modifiedAt.Ticks, HttpUtility.UrlEncode(extraParams, Encoding.UTF8));
 
                 request = (HttpWebRequest)WebRequest.Create(uri);
                 request.Headers["Cookie"] = _Cookie;
@@ -1128,7 +1128,7 @@ namespace RENNOTIA.UploadServiceAPI
                     HttpUtility.UrlEncode(((int)upInfo.WritePerms).ToString()),
                     HttpUtility.UrlEncode(upInfo._FileType.ToString()),
                     HttpUtility.UrlDecode(upInfo.BlockWidth.ToString()),
-                    HttpUtility.UrlDecode(upInfo.DataFolderId ?? "")
+                    HttpUtility.UrlEncode(upInfo.DataFolderId ?? "")
                 );
 
                 request = (HttpWebRequest)WebRequest.Create(uri);
