@@ -22,9 +22,9 @@ namespace RENNOTIA.UploadServiceAPI
 {
 	[ClassInterface(ClassInterfaceType.None)]
     [ComSourceInterfaces(typeof(IUploadComEvents))]
-    [ComDefaultInterface((typeof(ISGUploadManager)))]
+    [ComDefaultInterface(typeof(ISGUploadManager))]
     [ComVisible(true)]
-    [Guid("576382dd-26f4-49dd-9a86-91619ecd447a")]
+    [Guid(GUIDS._ISGUploadManager)]
     public class SGUploadManager : ISGUploadManager
     {
         #region Fields
