@@ -89,7 +89,7 @@ namespace RENNOTIA.UploadServiceAPI
                 if (e.InnerException != null && e.InnerException.GetType() == typeof(System.Security.Authentication.AuthenticationException))
                 {
                     LastError = ParseException(e);
-                    throw new Exception("Login failed: The SSL certificate is invalid");
+                    throw new Exception(ErrorMessages.Authentication);
                 }
                 else
                 {
@@ -103,22 +103,22 @@ namespace RENNOTIA.UploadServiceAPI
                     LastError = ParseException(e);
                     if (statusCode == 530)
                     {
-                        throw new Exception("Login failed: Wrong user name or password");
+                        throw new Exception(ErrorMessages.Credentials);
                     }
-                    throw new Exception("Login failed: Connection with the server could not be established");
+                    throw new Exception(ErrorMessages.Connection);
                 }
             }
             catch (Exception e)
             {
                 LastError = ParseException(e);
-                throw new Exception("Login failed: Could not connect to SkylineGlobe server");
+                throw new Exception(ErrorMessages.General);
             }
             finally
             {
                 if (response != null)
                     response.Close();
             }
-            throw new Exception("Login failed: Could not connect to SkylineGlobe server");
+            throw new Exception(ErrorMessages.General);
         }
 
         public void LoginSGWinAuth(string loginUrl)
@@ -177,14 +177,14 @@ namespace RENNOTIA.UploadServiceAPI
                 LastError = ParseException(e);
                 if (statusCode == 530)
                 {
-                    throw new Exception("Login failed: Wrong user name or password");
+                    throw new Exception(ErrorMessages.Credentials);
                 }
-                throw new Exception("Login failed: Connection with the server could not be established");
+                throw new Exception(ErrorMessages.Connection);
             }
             catch (Exception e)
             {
                 LastError = ParseException(e);
-                throw new Exception("Login failed: Could not connect to SkylineGlobe server");
+                throw new Exception(ErrorMessages.General);
             }
             finally
             {
@@ -234,14 +234,14 @@ namespace RENNOTIA.UploadServiceAPI
                 LastError = ParseException(e);
                 if (statusCode == 530)
                 {
-                    throw new Exception("Login failed: Wrong user name or password");
+                    throw new Exception(ErrorMessages.Credentials);
                 }
-                throw new Exception("Login failed: Connection with the server could not be established");
+                throw new Exception(ErrorMessages.Connection);
             }
             catch (Exception e)
             {
                 LastError = ParseException(e);
-                throw new Exception("Login failed: Could not connect to SkylineGlobe server");
+                throw new Exception(ErrorMessages.General);
             }
             finally
             {
