@@ -372,19 +372,19 @@ namespace RENNOTIA.UploadServiceAPI
             UploadInfo newUploadInfo = null; //Should always be assigned unless there is an exception thrown by the import process.
 
             object[] param = (object[])o;
-            string mainFileFullName = ((param[0]) == null) ? null : ((string)param[0]);
-            string treatAsMainFileFullName = (param[1] == null) ? mainFileFullName : ((string)param[1]);
-            string layerName = (param[2] == null) ? null : ((string)param[2]);
-            string description = (param[3] == null) ? null : ((string)param[3]);
-            string tags = (param[4] == null) ? null : ((string)param[4]);
+            string mainFileFullName = (string)param[0];
+            string treatAsMainFileFullName = (string)param[1] ?? mainFileFullName;
+            string layerName = (string)param[2];
+            string description = (string)param[3];
+            string tags = (string)param[4];
             UploadPermission readPerms = (param[5] == null) ? UploadPermission.NONE : ((UploadPermission)param[5]);
             UploadPermission writePerms = (param[6] == null) ? UploadPermission.NONE : ((UploadPermission)param[6]);
             bool forceNew = (param[7] != null && ((bool)param[7]));
             FileType fileType = (FileType)param[8];
             long blockWidth = (long)param[9];
             int uniqueId = (int)param[10];
-            string extraChecksumId = (param[11] == null) ? null : ((string)param[11]);
-            string dataFolderId = (param[12] == null) ? null : ((string)param[12]);  
+            string extraChecksumId = (string)param[11];
+            string dataFolderId = (string)param[12];  
 
             if (!File.Exists(mainFileFullName) && Directory.Exists(mainFileFullName)) //Upload All Contents of Folder
             {
@@ -426,7 +426,6 @@ namespace RENNOTIA.UploadServiceAPI
 
                 if (m_UploadQueue.Count > 0)
                 {
-                    q = new Queue<UploadInfo>();
                     lock (o_UploadQueueLock)
                     {
                         q = m_UploadQueue;
@@ -483,7 +482,7 @@ namespace RENNOTIA.UploadServiceAPI
 
                 if (m_EventQueue.Count > 0)
                 {
-                    Queue<Tuple<string, EventArgs>> eventQueueTemp = new Queue<Tuple<string, EventArgs>>();
+                    Queue<Tuple<string, EventArgs>> eventQueueTemp;
                     
                     lock (o_EventQueueLock)
                     {
@@ -557,8 +556,7 @@ namespace RENNOTIA.UploadServiceAPI
                 string hashcodeMainfile = null;
                 string hashcodeRequired = null;
 
-                string[] mainFileForHash;
-                mainFileForHash = GetFilesForHash(requiredHashFileInfo.FullName, GetTrailingUploads(requiredHashFileInfo));
+                string[] mainFileForHash = GetFilesForHash(requiredHashFileInfo.FullName, GetTrailingUploads(requiredHashFileInfo));
 
                  hashcodeRequired = GetMD5Hash(false, mainFileForHash) + upInfo.ExtraChecksumId;
 
@@ -793,8 +791,7 @@ namespace RENNOTIA.UploadServiceAPI
                 request.Timeout = REQUEST_TIMEOUT;
                 response = request.GetResponse();
 
-                var enc = Encoding.UTF8;
-                using (var responseReader = new StreamReader(response.GetResponseStream(), enc))
+                using (var responseReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
                     var json = responseReader.ReadToEnd();
 
@@ -814,8 +811,7 @@ namespace RENNOTIA.UploadServiceAPI
                 var responseText = "";
                 if (ex.Response != null)
                     responseText = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                var excpetionMessage = responseText;
-                SendError(uniqueId, "", excpetionMessage);
+                SendError(uniqueId, "", responseText);
 
                 return null;
 
@@ -859,8 +855,7 @@ namespace RENNOTIA.UploadServiceAPI
                 request.Timeout = REQUEST_TIMEOUT;
                 response = request.GetResponse();
 
-                var enc = Encoding.UTF8;
-                using (var responseReader = new StreamReader(response.GetResponseStream(), enc))
+                using (var responseReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
                     var json = responseReader.ReadToEnd();
 
@@ -880,8 +875,7 @@ namespace RENNOTIA.UploadServiceAPI
                 var responseText = "";
                 if (ex.Response != null)
                     responseText = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                var excpetionMessage = responseText;
-                SendError(uniqueId, "", excpetionMessage);
+                SendError(uniqueId, "", responseText);
 
                 return null;
 
@@ -910,13 +904,12 @@ namespace RENNOTIA.UploadServiceAPI
             WebResponse response = null;
 
             if (!m_IsConnected)
-                return new List<FileData>(); ;
+                return new List<FileData>();
 
             string relativePath = "";
             try
             {
-                List<string> pathList = pathes.ToList();
-                relativePath = String.Join("|", pathList);
+                relativePath = String.Join("|", pathes);
 
                 string optHash = "";
                 if (!string.IsNullOrEmpty(hash))
@@ -934,8 +927,7 @@ namespace RENNOTIA.UploadServiceAPI
                 request.Timeout = REQUEST_TIMEOUT;
                 response = request.GetResponse();
 
-                var enc = Encoding.UTF8;
-                using (var responseReader = new StreamReader(response.GetResponseStream(), enc))
+                using (var responseReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
                     var json = responseReader.ReadToEnd();
 
@@ -954,8 +946,7 @@ namespace RENNOTIA.UploadServiceAPI
                 var responseText = "";
                 if (ex.Response != null)
                     responseText = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                var excpetionMessage = responseText;
-                SendError(uniqueId, relativePath, excpetionMessage);
+                SendError(uniqueId, relativePath, responseText);
 
                 return null;
 
@@ -1061,7 +1052,7 @@ namespace RENNOTIA.UploadServiceAPI
                         SendProgress(relativePath, uniqueId, allTotalToUpload, statisLastTime, statisLastBytes, sliceStart + bytesUploaded + allAlreadyUploaded);
                 }
 
-                List<FileData> result = new List<FileData>();
+                List<FileData> result;
 
                 response = request.GetResponse();
                 using (var responseReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
@@ -1080,9 +1071,8 @@ namespace RENNOTIA.UploadServiceAPI
                 var responseText = "";
                 if (wex.Response != null)
                     responseText = new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
-                var excpetionMessage = responseText;
                 if (sendEvents)
-                    SendError(uniqueId, relativePath, excpetionMessage);
+                    SendError(uniqueId, relativePath, responseText);
 
                 return new List<FileData>();
             }
@@ -1141,7 +1131,6 @@ namespace RENNOTIA.UploadServiceAPI
                 request.Timeout = REQUEST_TIMEOUT;
 
                 response = request.GetResponse();
-                result = new List<FileData>();
                 using (var responseReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
                     var json = responseReader.ReadToEnd();
@@ -1158,10 +1147,9 @@ namespace RENNOTIA.UploadServiceAPI
                 var responseText = "";
                 if (wex.Response != null)
                     responseText = new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
-                var excpetionMessage = responseText;
                 if (upInfo.SendEvents)
-                    SendError(upInfo.UniqueId, upInfo.RelativePath, excpetionMessage);
-                upInfo.ErrorMessage = excpetionMessage;
+                    SendError(upInfo.UniqueId, upInfo.RelativePath, responseText);
+                upInfo.ErrorMessage = responseText;
 
                 return new List<FileData>();
             }
@@ -1239,8 +1227,7 @@ namespace RENNOTIA.UploadServiceAPI
         public string GetInfo(string fullPath, string extraChecksumId = null)
         {
             var newDoc = new XDocument();
-            var dec = new XDeclaration("1.0", "utf-8", null);
-            newDoc.Declaration = dec;
+            newDoc.Declaration = new XDeclaration("1.0", "utf-8", null);
 
             WebResponse response = null;
 
@@ -1278,9 +1265,8 @@ namespace RENNOTIA.UploadServiceAPI
 
                 response = request.GetResponse();
 
-                var enc = Encoding.UTF8;
                 List<FileData> result = new List<FileData>();
-                using (StreamReader responseReader = new StreamReader(response.GetResponseStream(), enc))
+                using (StreamReader responseReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
                     var json = responseReader.ReadToEnd();
 
@@ -1415,9 +1401,8 @@ namespace RENNOTIA.UploadServiceAPI
             if (!m_IsConnected)
                 return null;
 
-            byte[] out_put = new byte[16];
-            MD5Final(out_put, ref context);
-            hashData = out_put;
+            hashData = new byte[16];
+            MD5Final(hashData, ref context);
 
             for (int i = 0; i < hashData.Length; ++i)
             {
@@ -1427,8 +1412,7 @@ namespace RENNOTIA.UploadServiceAPI
                 if (!m_IsConnected)
                     return null;
 
-                string hd = hashData[i].ToString("X2");
-                sb.Append(hd);
+                sb.Append(hashData[i].ToString("X2"));
             }
 
             return sb.ToString();
