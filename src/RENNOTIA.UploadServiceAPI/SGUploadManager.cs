@@ -611,19 +611,19 @@ namespace RENNOTIA.UploadServiceAPI
                 else
                     uploadIden = GetResumeUploadIdentifier(upInfo.UniqueId, item.RelativePath);
 
-                List<FileInfo> filesToRecieve = new List<FileInfo>();
+                List<FileInfo> filesToUpload = new List<FileInfo>();
                 if (!upInfo.IsZip && upInfo.TrailingUploads != null)
-                    filesToRecieve.AddRange(upInfo.TrailingUploads); //Look at the trailers first. When we finish with a tmp extension, and rename the file, 
+                    filesToUpload.AddRange(upInfo.TrailingUploads); //Look at the trailers first. When we finish with a tmp extension, and rename the file, 
                 //ESS will see the main file here and rename its trailers.
-                filesToRecieve.Add(mainFileInfo); //Look at the big file last. This allows the ESS trailed file to rename all of the trailers
+                filesToUpload.Add(mainFileInfo); //Look at the big file last. This allows the ESS trailed file to rename all of the trailers
                 // before the loading process starts.
-                long allTotalToUpload = filesToRecieve.Sum(x => x.Length);
+                long allTotalToUpload = filesToUpload.Sum(x => x.Length);
 
                 long alreadyUploaded = 0;
 
-                foreach (FileInfo fileToRecieve in filesToRecieve)
+                foreach (FileInfo fileToUpload in filesToUpload)
                 {
-                    for (long sliceStart = GetSliceStart(item, fileToRecieve.Name); sliceStart <= fileToRecieve.Length; sliceStart += BYTES_PER_SLICE)
+                    for (long sliceStart = GetSliceStart(item, fileToUpload.Name); sliceStart <= fileToUpload.Length; sliceStart += BYTES_PER_SLICE)
                     {
                         if (!m_IsConnected)
                             return;
@@ -631,13 +631,13 @@ namespace RENNOTIA.UploadServiceAPI
                         if (Pause && m_IsConnected)
                             Thread.Sleep(100);
 
-                        metaDataList = UploadSlice(upInfo.UniqueId, uploadIden, fileToRecieve.FullName, fileToRecieve.Name, ReferenceEquals(fileToRecieve, mainFileInfo), upInfo.IsZip, sliceStart, fileToRecieve.Length, (fileToRecieve.FullName == mainFileInfo.FullName) ? hashcodeMainfile : "", fileToRecieve.LastWriteTime, (fileToRecieve.FullName == mainFileInfo.FullName) ? upInfo.LayerName : null, hashcodeRequired, alreadyUploaded, allTotalToUpload);
+                        metaDataList = UploadSlice(upInfo.UniqueId, uploadIden, fileToUpload.FullName, fileToUpload.Name, ReferenceEquals(fileToUpload, mainFileInfo), upInfo.IsZip, sliceStart, fileToUpload.Length, (fileToUpload.FullName == mainFileInfo.FullName) ? hashcodeMainfile : "", fileToUpload.LastWriteTime, (fileToUpload.FullName == mainFileInfo.FullName) ? upInfo.LayerName : null, hashcodeRequired, alreadyUploaded, allTotalToUpload);
                         
-                        if (m_IsConnected && (metaDataList.Count == 0 || metaDataList[0].CurrentSize != sliceStart + Math.Min(Math.Min(fileToRecieve.Length, fileToRecieve.Length - sliceStart), BYTES_PER_SLICE)))
+                        if (m_IsConnected && (metaDataList.Count == 0 || metaDataList[0].CurrentSize != sliceStart + Math.Min(Math.Min(fileToUpload.Length, fileToUpload.Length - sliceStart), BYTES_PER_SLICE)))
                             break;
                     }
 
-                    alreadyUploaded = alreadyUploaded + fileToRecieve.Length;
+                    alreadyUploaded = alreadyUploaded + fileToUpload.Length;
                 }
 
                 // Catalog the uploaded file, and for a zip with a layer name also the inner layer.
@@ -672,8 +672,8 @@ namespace RENNOTIA.UploadServiceAPI
                 if (!m_IsConnected)
                     return;
 
-                var excpetionMessage = "Upload(...) process failed: " + ParseException(ex);
-                SendError(upInfo.UniqueId, upInfo.RelativePath, excpetionMessage);
+                var exceptionMessage = "Upload(...) process failed: " + ParseException(ex);
+                SendError(upInfo.UniqueId, upInfo.RelativePath, exceptionMessage);
             }
             finally
             {
@@ -821,8 +821,8 @@ namespace RENNOTIA.UploadServiceAPI
                 if (!m_IsConnected)
                     return null;
 
-                var excpetionMessage = "UNHANDLED EXCEPTION in GetNewUploadIdentifier(): " + ParseException(ex);
-                SendError(uniqueId, "", excpetionMessage);
+                var exceptionMessage = "UNHANDLED EXCEPTION in GetNewUploadIdentifier(): " + ParseException(ex);
+                SendError(uniqueId, "", exceptionMessage);
                 return null;
             }
             finally
@@ -885,8 +885,8 @@ namespace RENNOTIA.UploadServiceAPI
                 if (!m_IsConnected)
                     return null;
                 
-                var excpetionMessage = "UNHANDLED EXCEPTION in GetResumeUploadIdentifier(): " + ex.Message;
-                SendError(uniqueId, "", excpetionMessage);
+                var exceptionMessage = "UNHANDLED EXCEPTION in GetResumeUploadIdentifier(): " + ex.Message;
+                SendError(uniqueId, "", exceptionMessage);
                 return null;
             }
             finally
@@ -956,8 +956,8 @@ namespace RENNOTIA.UploadServiceAPI
                 if (!m_IsConnected)
                     return null;
                 
-                var excpetionMessage = "UNHANDLED EXCEPTION in GetMetadata(): " + ParseException(ex);
-                SendError(uniqueId, relativePath, excpetionMessage);
+                var exceptionMessage = "UNHANDLED EXCEPTION in GetMetadata(): " + ParseException(ex);
+                SendError(uniqueId, relativePath, exceptionMessage);
                 return null;
             }
             finally
@@ -1081,9 +1081,9 @@ namespace RENNOTIA.UploadServiceAPI
                 if (!m_IsConnected)
                     return new List<FileData>();
                 
-                var excpetionMessage = string.Format("UNHANDLED EXCEPTION in UploadSlice(): failed when uploading file {0}, exception: {1}, inner exception: {2}", fullPath, ex.Message, ex.InnerException == null ? "" : ex.InnerException.Message);
+                var exceptionMessage = string.Format("UNHANDLED EXCEPTION in UploadSlice(): failed when uploading file {0}, exception: {1}, inner exception: {2}", fullPath, ex.Message, ex.InnerException == null ? "" : ex.InnerException.Message);
                 if (sendEvents)
-                    SendError(uniqueId, relativePath, excpetionMessage);
+                    SendError(uniqueId, relativePath, exceptionMessage);
 
                 return new List<FileData>();
             }
@@ -1158,10 +1158,10 @@ namespace RENNOTIA.UploadServiceAPI
                 if (!m_IsConnected)
                     return new List<FileData>();
                 
-                var excpetionMessage = string.Format("UNHANDLED EXCEPTION in ImportLayer(): failed when cataloging layer {0}, exception: {1}, inner exception: {2}", upInfo.RelativePath, ex.Message, ex.InnerException == null ? "" : ex.InnerException.Message);
+                var exceptionMessage = string.Format("UNHANDLED EXCEPTION in ImportLayer(): failed when cataloging layer {0}, exception: {1}, inner exception: {2}", upInfo.RelativePath, ex.Message, ex.InnerException == null ? "" : ex.InnerException.Message);
                 if (upInfo.SendEvents)
-                    SendError(upInfo.UniqueId, upInfo.RelativePath, excpetionMessage);
-                upInfo.ErrorMessage = excpetionMessage;
+                    SendError(upInfo.UniqueId, upInfo.RelativePath, exceptionMessage);
+                upInfo.ErrorMessage = exceptionMessage;
 
                 return new List<FileData>();
             }
