@@ -98,6 +98,7 @@ namespace RENNOTIA.UploadServiceAPI
                     if (errorResponse != null)
                     {
                         statusCode = (int)errorResponse.StatusCode;
+                        errorResponse.Close();
                     }
 
                     LastError = ParseException(e);
@@ -172,6 +173,7 @@ namespace RENNOTIA.UploadServiceAPI
                 if (errorResponse != null)
                 {
                     statusCode = (int)errorResponse.StatusCode;
+                    errorResponse.Close();
                 }
 
                 LastError = ParseException(e);
@@ -229,6 +231,7 @@ namespace RENNOTIA.UploadServiceAPI
                 if (errorResponse != null)
                 {
                     statusCode = (int)errorResponse.StatusCode;
+                    errorResponse.Close();
                 }
 
                 LastError = ParseException(e);

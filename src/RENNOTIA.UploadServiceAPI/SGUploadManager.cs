@@ -292,7 +292,8 @@ namespace RENNOTIA.UploadServiceAPI
 
                 if (m_EventThread != null)
                 {
-                    m_EventThread.Join();
+                    if (m_EventThread != Thread.CurrentThread) // Disconnect called from an event handler
+                        m_EventThread.Join();
                     m_EventThread = null;
                 }
 
@@ -434,7 +435,11 @@ namespace RENNOTIA.UploadServiceAPI
 
                     while (q.Count > 0)
                     {
-                        if (m_IsConnected && (m_ActiveUploads.Count == MaxOpenConnections || Pause))
+                        int activeUploads;
+                        lock (o_ActiveUploadsLock)
+                            activeUploads = m_ActiveUploads.Count;
+
+                        if (m_IsConnected && (activeUploads >= MaxOpenConnections || Pause))
                         {
                             Thread.Sleep(100);
                             continue;
@@ -610,6 +615,8 @@ namespace RENNOTIA.UploadServiceAPI
                     uploadIden = GetNewUploadIdentifier(upInfo.UniqueId);
                 else
                     uploadIden = GetResumeUploadIdentifier(upInfo.UniqueId, item.RelativePath);
+                if (!m_IsConnected || uploadIden == null)
+                    return;
 
                 List<FileInfo> filesToUpload = new List<FileInfo>();
                 if (!upInfo.IsZip && upInfo.TrailingUploads != null)
@@ -810,7 +817,8 @@ namespace RENNOTIA.UploadServiceAPI
 
                 var responseText = "";
                 if (ex.Response != null)
-                    responseText = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = ex.Response)
+                        responseText = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 SendError(uniqueId, "", responseText);
 
                 return null;
@@ -874,7 +882,8 @@ namespace RENNOTIA.UploadServiceAPI
 
                 var responseText = "";
                 if (ex.Response != null)
-                    responseText = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = ex.Response)
+                        responseText = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 SendError(uniqueId, "", responseText);
 
                 return null;
@@ -945,7 +954,8 @@ namespace RENNOTIA.UploadServiceAPI
 
                 var responseText = "";
                 if (ex.Response != null)
-                    responseText = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = ex.Response)
+                        responseText = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 SendError(uniqueId, relativePath, responseText);
 
                 return null;
@@ -1070,7 +1080,8 @@ namespace RENNOTIA.UploadServiceAPI
 
                 var responseText = "";
                 if (wex.Response != null)
-                    responseText = new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = wex.Response)
+                        responseText = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 if (sendEvents)
                     SendError(uniqueId, relativePath, responseText);
 
@@ -1146,7 +1157,8 @@ namespace RENNOTIA.UploadServiceAPI
 
                 var responseText = "";
                 if (wex.Response != null)
-                    responseText = new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = wex.Response)
+                        responseText = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 if (upInfo.SendEvents)
                     SendError(upInfo.UniqueId, upInfo.RelativePath, responseText);
                 upInfo.ErrorMessage = responseText;

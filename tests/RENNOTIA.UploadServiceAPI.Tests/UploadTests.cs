@@ -176,6 +176,18 @@ namespace RENNOTIA.UploadServiceAPI.Tests
         }
 
         [Fact]
+        public void Disconnect_FromAFinishHandler_Returns()
+        {
+            var manager = new SGUploadManager();
+            var disconnected = new ManualResetEventSlim();
+            manager.OnFinish += (s, e) => { manager.Disconnect(); disconnected.Set(); };
+            manager.Connect(m_Cookie, m_Server.BaseUrl);
+            manager.BeginUpload(MakeFile("last.tif", 1000), null, "last.tif", "", "", UploadPermission.PRIVATE, UploadPermission.PRIVATE);
+            Assert.True(disconnected.Wait(30000));
+            Assert.False(manager.IsConnected);
+        }
+
+        [Fact]
         public void Pause_HoldsTheUploadUntilSetBack()
         {
             string path = MakeFile("paused.tif", 100000);
@@ -188,6 +200,21 @@ namespace RENNOTIA.UploadServiceAPI.Tests
             m_Manager.Pause = false;
             WaitFinished(id);
             Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(Assert.Single(Stored("paused.tif"))));
+        }
+
+        [Fact]
+        public void MaxOpenConnections_LoweredBelowActiveUploads_HoldsNewUploadsUntilTheyEnd()
+        {
+            var ids = Enumerable.Range(0, 3).Select(i => BeginUpload(MakeFile("busy" + i + ".tif", (8 << 20) + i))).ToList();
+            for (DateTime until = DateTime.Now.AddSeconds(30); ids.Any(x => Events<ProgressEventArgs>(x).Count == 0) && DateTime.Now < until; )
+                Thread.Sleep(10);
+            m_Manager.MaxOpenConnections = 1;
+            int held = BeginUpload(MakeFile("held.tif", 1000));
+
+            WaitFinished(held);
+            ids.ForEach(x => WaitFinished(x));
+            lock (m_Events)
+                Assert.True(ids.Max(x => m_Events.IndexOf(Events<FinishEventArgs>(x)[0])) < m_Events.IndexOf(Events<ProgressEventArgs>(held)[0]));
         }
 
         [Fact]
