@@ -615,7 +615,7 @@ namespace RENNOTIA.UploadServiceAPI
                     uploadIden = GetNewUploadIdentifier(upInfo.UniqueId);
                 else
                     uploadIden = GetResumeUploadIdentifier(upInfo.UniqueId, item.RelativePath);
-                if (!m_IsConnected || uploadIden == null)
+                if (uploadIden == null)
                     return;
 
                 List<FileInfo> filesToUpload = new List<FileInfo>();
